@@ -1,0 +1,14 @@
+namespace Zalvavel.UpgradeGuard;
+
+interface ILegacyUpgradeOperations
+{
+    PreparationResult VerifyInstaller();
+    string ReadInstalledVersion();
+    PreparationResult PrepareInstallation();
+    /// <summary>
+    /// Null means no installer exit code is available.
+    /// </summary>
+    int? RunInstaller();
+    bool ObserveApplication();
+    void LaunchApplication();
+}

@@ -1,0 +1,13 @@
+using System.Text.Json.Nodes;
+using System.Windows.Automation;
+
+namespace Zalvavel.InputMonitor;
+
+/// <summary>
+/// Captures the focused field's state and whether it is editable, with a timestamp.
+/// </summary>
+internal sealed record FocusedInputSecuritySnapshot(
+    string State,
+    bool Editable,
+    string Source,
+    long Timestamp);
