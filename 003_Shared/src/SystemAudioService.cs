@@ -7,6 +7,10 @@
  */
 using NAudio.CoreAudioApi;
 
+internal enum AudioEndpointKind { Capture, Render }
+
+internal enum AudioEndpointMuteTargetState { Muted, Unmuted, Toggle }
+
 internal sealed class AudioEndpointMuteState
 {
     public AudioEndpointKind Endpoint { get; init; }

@@ -7,6 +7,8 @@
  */
 using System.Diagnostics;
 
+internal enum SystemToolKind { Calculator, Terminal, Notepad, TaskManager, Weather, Outlook, SoundRecorder, Magnifier }
+
 internal sealed class SystemToolLaunchAttempt
 {
     [System.Text.Json.Serialization.JsonPropertyName("command")]
