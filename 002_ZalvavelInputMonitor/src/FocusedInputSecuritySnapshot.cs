@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using System.Windows.Automation;
 
 namespace Zalvavel.InputMonitor;
 
