@@ -51,7 +51,7 @@ public sealed class InstallationProcessesTests : IDisposable
         Assert.Equal(0, guard.ExitCode);
         Assert.Equal($"{path}: closed on request", output.Trim());
         Assert.True(instance.WaitForExit(5_000));
-        Assert.False(elsewhere.HasExited);
+        Assert.False(elsewhere.WaitForExit(300));
     }
 
     [Fact]
