@@ -78,6 +78,8 @@ internal static class SystemAudioService
                 AudioEndpointMuteTargetState.Unmuted => false,
                 _ => !current.Muted
             };
+            // A fresh enumeration is used, so the devices written may differ from those counted if
+            // devices change in between.
             using MMDeviceEnumerator enumerator = new();
             foreach (MMDevice device in enumerator.EnumerateAudioEndPoints(
                 ResolveDataFlow(endpoint), DeviceState.Active))
